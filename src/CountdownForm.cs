@@ -124,7 +124,7 @@ namespace AnwenderNachrichten
             Location = new Point(wa.Left + (wa.Width - Width) / 2, wa.Top + (wa.Height - Height) / 2);
         }
 
-        private static int Add(Control parent, Control child, int x, int y)
+        internal static int Add(Control parent, Control child, int x, int y)
         {
             child.Location = new Point(x, y);
             parent.Controls.Add(child);
