@@ -40,6 +40,8 @@ namespace AnwenderNachrichten.Tests
                     Rectangle area = Screen.PrimaryScreen.WorkingArea;
                     bool corner = area.Right - f.Right < 50 && area.Bottom - f.Bottom < 50;
                     steps.Add(f.GetType().Name + ": " + Harness.Labels(f).First() + (f is TimerForm && !corner ? " (nicht unten rechts)" : ""));
+                    // The countdown refuses the user's close and still runs the command.
+                    if (f is CountdownForm) f.Close();
                 }
             }, "/Nachricht:" + file, "/CountdownSekunden:1");
 
