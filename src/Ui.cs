@@ -57,7 +57,6 @@ namespace AnwenderNachrichten
                 Font = font,
                 ForeColor = color,
                 TextAlign = align,
-                UseMnemonic = false,
                 AutoSize = false,
                 Size = new Size(width, size.Height)
             };
@@ -72,7 +71,6 @@ namespace AnwenderNachrichten
                 BackColor = back,
                 ForeColor = fore,
                 FlatStyle = FlatStyle.Flat,
-                UseMnemonic = false,
                 Cursor = Cursors.Hand
             };
             button.FlatAppearance.BorderColor = border;
