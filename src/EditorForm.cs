@@ -145,10 +145,11 @@ namespace AnwenderNachrichten
 
             Application.AddMessageFilter(this);
 
-            // An existing given path wins, then the first listed file, then an empty message.
+            // An existing given path wins, then the first listed file, then an empty message. A
+            // file that cannot be read also leaves an empty message, so there is always a document.
             if (!string.IsNullOrEmpty(path) && File.Exists(path)) OpenFile(path);
             else if (_listFiles.Count > 0) OpenFile(_listFiles[0]);
-            else NewBlank();
+            if (_doc == null) NewBlank();
         }
 
         private int S(float v)

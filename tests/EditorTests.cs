@@ -59,6 +59,17 @@ namespace AnwenderNachrichten.Tests
             Assert.Equal(new object[] { 10, "powershell.exe", TimeSpan.FromDays(5), "Laufzeit", false },
                          new object[] { s.MaxConfirmations, s.Command, s.Threshold, s.Trigger, s.Fullscreen });
             Assert.Equal("Neu\nzweizeilig", NotificationText.Load(file, false, out _).MessageTop);
+
+            // A file that cannot be read is reported and leaves an empty message that saves.
+            File.WriteAllText(file, "<Notification><MainTitle>Kaputt</Titel></Notification>");
+            string warned = null;
+            using (Harness.Watch(f => { if (Harness.MessageBoxText(f) != null) { warned = Harness.MessageBoxText(f); f.DialogResult = DialogResult.OK; } }))
+            using (var editor = new EditorForm(file))
+            {
+                Assert.Contains("nicht gelesen", warned);
+                Assert.True(Control<RadioButton>(editor, "Nur informieren").Checked);
+                Assert.True((bool)Harness.Call(editor, "SaveTo", file + ".neu"));
+            }
         }
 
         [Fact]
