@@ -1,157 +1,130 @@
 using System;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace AnwenderNachrichten
 {
-    /// <summary>
-    /// Ablaufsteuerung: Meldung → Timer-Vorlauf → erneute Meldung; sind mehr als
-    /// MaxConfirmations Anzeigen gezählt, erscheint der Countdown.
-    /// </summary>
-    internal sealed class AppController : ApplicationContext
+    internal static class Program
     {
-        private readonly Settings _settings;
-        private readonly NotificationText _text;
-        private readonly CounterStore _store;
-        /// <summary>
-        /// Polls every 2 s while a message is open so that a confirmation counted by another run is
-        /// noticed. It is started only when an action is configured.
-        /// </summary>
-        private readonly Timer _poll = new Timer { Interval = 2000 };
-
-        private NotificationForm _message;
-        private TimerForm _timer;
-        private CountdownForm _countdown;
-        private int _shownCount;
-
-        public AppController(Settings settings, NotificationText text, CounterStore store)
+        [STAThread]
+        private static int Main(string[] args)
         {
-            _settings = settings;
-            _text = text;
-            _store = store;
-            _poll.Tick += (s, e) => CheckCounter();
+            Settings settings = Settings.Parse(args);
 
-            if (_settings.HasAction)
-                NextDisplay();          // zählendes Programm: sofort zählen/anzeigen
-            else
-                ShowMessage();          // einfache Anzeige ohne Zählen
-        }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
 
-        /// <summary>Ein Vorgang startet: den Zähler erhöhen und die passende Stufe zeigen.</summary>
-        private void NextDisplay()
-        {
-            _store.Increment();
-            // The check follows the increment. With MaxConfirmations 3, counts 1 to 3 show the
-            // message and count 4 shows the countdown.
-            if (_store.Count > _settings.MaxConfirmations)
-                ShowCountdown();        // zu viele Anzeigen → Countdown
-            else
-                ShowMessage();
-        }
-
-        private void ShowMessage()
-        {
-            _store.SetPhase(CounterStore.PhaseMessage);
-            // Remembers the count the card was built with, so CheckCounter redraws only when
-            // another run has changed it.
-            _shownCount = _store.Count;
-            _message = new NotificationForm(_settings, _text, _store);
-            _message.FormClosed += OnMessageClosed;
-            _message.Show();
-            if (_settings.HasAction)
-                _poll.Start();              // pollt nur bei hinterlegter Aktion
-        }
-
-        private void OnMessageClosed(object sender, FormClosedEventArgs e)
-        {
-            // Stop polling and clear _message before deciding, so a tick that is already queued
-            // returns early.
-            _poll.Stop();
-            var closed = _message;
-            _message = null;
-
-            if (closed != null && closed.Confirmed && _settings.HasAction)
-                ShowTimer();                // bestätigt → Timer-Vorlauf, dann NextDisplay
-            else
-                ExitThread();               // Anzeige nur einfach gelesen
-        }
-
-        /// <summary>Im laufenden Anzeigefenster: wurde der Zähler durch eine Bestätigung erhöht?</summary>
-        private void CheckCounter()
-        {
-            if (_message == null) return;
-            _store.Reload();
-            if (_store.Count > _settings.MaxConfirmations)
+            if (settings.Editor)
             {
-                _poll.Stop();
-                var message = _message;
-                _message = null;
-                // Unhook before closing, or OnMessageClosed would exit the thread or start the
-                // timer while the countdown opens.
-                message.FormClosed -= OnMessageClosed;
-                message.CloseSilently();
-                ShowCountdown();
-            }
-            else if (_store.Count != _shownCount)
-            {
-                _shownCount = _store.Count;
-                _message.RefreshCard();
-            }
-        }
-
-        private void ShowTimer()
-        {
-            _store.SetPhase(CounterStore.PhaseTimer);
-            // True when the next increment passes the limit, so the timer form knows the countdown
-            // follows.
-            bool last = _store.Count >= _settings.MaxConfirmations;
-            _timer = new TimerForm(_settings, _text, last);
-            _timer.Elapsed += OnTimerElapsed;
-            _timer.FormClosed += OnTimerClosed;
-            _timer.Show();
-        }
-
-        private void OnTimerElapsed(object sender, EventArgs e)
-        {
-            var timer = _timer;
-            _timer = null;
-            if (timer != null)
-            {
-                // Unhook first so this programmatic close is not handled as a user abort that ends
-                // the application.
-                timer.FormClosed -= OnTimerClosed;
-                timer.CloseSilently();
+                Application.Run(new EditorForm(settings.MessageFromArgs ? settings.MessageFile : null));
+                return 0;
             }
 
-            NextDisplay();      // Vorlauf abgelaufen: Zähler erhöhen, nächste Stufe
+            TimeSpan uptime = SystemState.Uptime;
+            // Boot time is passed to the store so it can reset the counter after a restart.
+            DateTime bootTime = DateTime.UtcNow - uptime;
+
+            // Reset only needs the message ID and ends before the text file is read.
+            if (settings.Reset)
+            {
+                CounterStore.Reset(settings.MessageId);
+                return 0;
+            }
+
+            bool updatePending = settings.UpdateTexts || SystemState.UpdateRestartPending();
+
+            CounterStore store = new CounterStore(settings.MessageId, bootTime, settings.ResetOnBoot);
+
+            string error;
+            NotificationText text = NotificationText.Load(settings.MessageFile, updatePending, out error);
+
+            // Status is shown even when the text file failed, so the load error can be reported.
+            if (settings.Status)
+            {
+                ShowStatus(settings, store, uptime, updatePending, error);
+                return 0;
+            }
+
+            if (text == null)
+            {
+                // Exit code 2 means the message file could not be used.
+                return 2;
+            }
+
+            // A test run skips the trigger check.
+            bool shouldTrigger = settings.TestRun || IsTriggered(settings, uptime, updatePending);
+            if (!shouldTrigger)
+            {
+                return 0;
+            }
+
+            bool createdNew;
+            // The Local\ prefix scopes the mutex to the session: one instance per message ID per
+            // logon.
+            string mutexName = @"Local\AnwenderNachrichten_" + settings.MessageId;
+            using (new Mutex(true, mutexName, out createdNew))
+            {
+                if (!createdNew)
+                {
+                    // A second start while the first instance is in the "Meldung" phase counts as
+                    // one more display.
+                    if (settings.HasAction && CounterStore.GetPhase(settings.MessageId) == "Meldung")
+                    {
+                        store.Increment();
+                    }
+                    return 0;
+                }
+
+                Application.Run(new AppController(settings, text, store));
+            }
+            return 0;
         }
 
-        private void OnTimerClosed(object sender, FormClosedEventArgs e)
+        private static bool IsTriggered(Settings s, TimeSpan uptime, bool updatePending)
         {
-            _timer = null;
-            ExitThread();       // vom Benutzer abgebrochen
+            bool uptimeReached = uptime >= s.Threshold;
+
+            if (s.Trigger == "Update")
+            {
+                return updatePending;
+            }
+            if (s.Trigger == "LaufzeitOderUpdate")
+            {
+                // Here a zero threshold turns off the uptime part. Under the plain uptime trigger
+                // a zero threshold always fires.
+                return updatePending || (s.Threshold > TimeSpan.Zero && uptimeReached);
+            }
+            return uptimeReached;
         }
 
-        private void ShowCountdown()
+        private static void ShowStatus(Settings s, CounterStore store, TimeSpan uptime, bool updatePending, string error)
         {
-            _store.SetPhase(CounterStore.PhaseCountdown);
-            _countdown = new CountdownForm(_settings, _text);
-            _countdown.FormClosed += (s, e) => ExitThread();
-            _countdown.Show();
-        }
-
-        protected override void ExitThreadCore()
-        {
-            _poll.Stop();
-            // Every exit path clears the stored phase, so GetPhase returns null once the chain has
-            // ended.
-            _store.SetPhase(null);
-            base.ExitThreadCore();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing) _poll.Dispose();
-            base.Dispose(disposing);
+            StringBuilder sb = new StringBuilder();
+            sb.AppendLine("Nachricht: " + s.MessageFile);
+            sb.AppendLine(error ?? "Nachrichtendatei: OK");
+            sb.AppendLine();
+            sb.AppendLine("Darstellung: " + (s.Fullscreen ? "Vollbild" : "Fenster"));
+            sb.AppendLine("Systemlaufzeit: " + ((int)uptime.Days) + " Tage, " + uptime.Hours + " Std., " + uptime.Minutes + " Min.");
+            sb.AppendLine("Mindestlaufzeit: " + (s.Threshold == TimeSpan.Zero ? "keine" : s.Threshold.ToString()));
+            sb.AppendLine("Auslöser: " + s.Trigger + " (würde jetzt " + (IsTriggered(s, uptime, updatePending) ? "angezeigt" : "nicht angezeigt") + ")");
+            sb.AppendLine("Windows-Update-Neustart ausstehend: " + (updatePending ? "ja" : "nein"));
+            if (s.HasAction)
+            {
+                sb.AppendLine("Anzeigen: " + store.Count + " von " + s.MaxConfirmations);
+                string phase = CounterStore.GetPhase(s.MessageId);
+                sb.AppendLine("Laufende Instanz: " + (string.IsNullOrEmpty(phase) ? "keine" : phase));
+                sb.AppendLine("Countdown: " + s.Countdown);
+                sb.AppendLine("Befehl: " + s.Command + " " + s.Arguments);
+                sb.AppendLine("Zähler zurücksetzen: " + (s.ResetOnBoot ? "bei Systemstart" : "nie (nur mit /Reset)"));
+            }
+            else
+            {
+                sb.AppendLine("Aktion: keine (Max = 0 oder kein Befehl)");
+            }
+            sb.AppendLine();
+            sb.AppendLine("Einstellungsdatei: " + s.SettingsFilePath + (s.SettingsFileFound ? "" : " (nicht gefunden)"));
+            MessageBox.Show(sb.ToString(), "AnwenderNachrichten - Status");
         }
     }
 }
