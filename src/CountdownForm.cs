@@ -52,7 +52,7 @@ namespace AnwenderNachrichten
         internal static Panel CreateContent(Settings settings, NotificationText text, Image logo, float s,
             EventHandler runNow, out Label countdown)
         {
-            int S(float br) { return (int)Math.Round(br * s); }
+            int S(float v) { return (int)Math.Round(v * s); }
             int frame = S(4);
             int pad = S(40);
             int margin = S(30);

@@ -397,9 +397,8 @@ namespace AnwenderNachrichten
                 if (c is TextBox || c is NumericUpDown || c is ComboBox ||
                     c is RadioButton || c is CheckBox)
                 {
-                    Control target = c;
                     // Scrollt die einspaltige Seite so, dass der betretene Eintrag im Blick bleibt.
-                    c.Enter += delegate { _stepsHost.Reveal(target); };
+                    c.Enter += delegate { _stepsHost.Reveal(c); };
                 }
                 else RevealOnFocus(c);
             }

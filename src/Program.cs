@@ -69,7 +69,7 @@ namespace AnwenderNachrichten
                 {
                     // A second start while the first instance is in the "Meldung" phase counts as
                     // one more display.
-                    if (settings.HasAction && CounterStore.GetPhase(settings.MessageId) == "Meldung")
+                    if (settings.HasAction && CounterStore.GetPhase(settings.MessageId) == CounterStore.PhaseMessage)
                     {
                         store.Increment();
                     }
@@ -105,7 +105,7 @@ namespace AnwenderNachrichten
             sb.AppendLine(error ?? "Nachrichtendatei: OK");
             sb.AppendLine();
             sb.AppendLine("Darstellung: " + (s.Fullscreen ? "Vollbild" : "Fenster"));
-            sb.AppendLine("Systemlaufzeit: " + ((int)uptime.Days) + " Tage, " + uptime.Hours + " Std., " + uptime.Minutes + " Min.");
+            sb.AppendLine("Systemlaufzeit: " + uptime.Days + " Tage, " + uptime.Hours + " Std., " + uptime.Minutes + " Min.");
             sb.AppendLine("Mindestlaufzeit: " + (s.Threshold == TimeSpan.Zero ? "keine" : s.Threshold.ToString()));
             sb.AppendLine("Auslöser: " + s.Trigger + " (würde jetzt " + (IsTriggered(s, uptime, updatePending) ? "angezeigt" : "nicht angezeigt") + ")");
             sb.AppendLine("Windows-Update-Neustart ausstehend: " + (updatePending ? "ja" : "nein"));

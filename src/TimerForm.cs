@@ -44,7 +44,7 @@ namespace AnwenderNachrichten
         /// <summary>Shared by the live form and RenderPreview; s scales every base size.</summary>
         internal static Panel CreateContent(Settings settings, NotificationText text, bool last, float s, out Label time)
         {
-            int S(float br) { return (int)Math.Round(br * s); }
+            int S(float v) { return (int)Math.Round(v * s); }
             int frame = S(3);
             int pad = S(20);
             int inner = S(340);
