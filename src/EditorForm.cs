@@ -77,7 +77,7 @@ namespace AnwenderNachrichten
         private RadioButton _fullscreen, _window;
         private Control _uptimeRow, _repeatHeader, _repeatSection, _commandRows;
         private Control _actionTexts, _updateTexts, _moreTexts;
-        private Button _moreLink;
+        private Button _moreButton;
         private Label _repeatSummary;
         /// <summary>
         /// Also holds the ActionTexts boxes, because AddTextRows falls back to this dictionary when
@@ -342,7 +342,7 @@ namespace AnwenderNachrichten
             AddTextRows(mainTexts, MainTexts, _main);
             steps.Controls.Add(mainTexts);
 
-            _moreLink = new Button
+            _moreButton = new Button
             {
                 FlatStyle = FlatStyle.Flat,
                 BackColor = Color.FromArgb(232, 241, 251),
@@ -356,11 +356,11 @@ namespace AnwenderNachrichten
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
                 Margin = new Padding(S(3), S(14), S(3), S(8))
             };
-            _moreLink.FlatAppearance.BorderColor = Color.FromArgb(31, 95, 165);
-            _moreLink.FlatAppearance.BorderSize = 1;
-            _moreLink.FlatAppearance.MouseOverBackColor = Color.FromArgb(210, 228, 248);
-            _moreLink.Click += delegate { _moreTexts.Visible = !_moreTexts.Visible; UpdateVisibility(); };
-            steps.Controls.Add(_moreLink);
+            _moreButton.FlatAppearance.BorderColor = Color.FromArgb(31, 95, 165);
+            _moreButton.FlatAppearance.BorderSize = 1;
+            _moreButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(210, 228, 248);
+            _moreButton.Click += delegate { _moreTexts.Visible = !_moreTexts.Visible; UpdateVisibility(); };
+            steps.Controls.Add(_moreButton);
             TableLayoutPanel moreTexts = NewStack();
             TableLayoutPanel actionTexts = NewStack();
             actionTexts.Controls.Add(SubHeader("Hinweis, Timer und Countdown"));
@@ -707,13 +707,13 @@ namespace AnwenderNachrichten
 
             // Die weiteren Texte sind ein optionaler, aufklappbarer Abschnitt – der Knopf ist der Schalter.
             bool any = action || updateTrigger;
-            _moreLink.Visible = any;
+            _moreButton.Visible = any;
             if (!any) _moreTexts.Visible = false;
             string det = (action && updateTrigger) ? "Hinweis, Timer, Countdown und Windows-Update"
                        : (action ? "Hinweis, Timer und Countdown" : "Texte bei Windows-Update");
             // Depends on _moreTexts.Visible, so the caller must toggle it before calling this
             // method.
-            _moreLink.Text = (_moreTexts.Visible ? "▲   Weitere Texte ausblenden" : "▼   Weitere Texte bearbeiten:  " + det);
+            _moreButton.Text = (_moreTexts.Visible ? "▲   Weitere Texte ausblenden" : "▼   Weitere Texte bearbeiten:  " + det);
 
             _pvTimer.Visible = action;
             _pvTimerLast.Visible = action;
